@@ -109,7 +109,7 @@ internal static class ConfirmDialog
         _root.SetActive(false);
     }
 
-    private static Text MakeText(Transform parent, Vector2 pos, Vector2 size, Font font, int fontSize, TextAnchor align)
+    internal static Text MakeText(Transform parent, Vector2 pos, Vector2 size, Font font, int fontSize, TextAnchor align)
     {
         var go = new GameObject("CLR_Text");
         go.transform.SetParent(parent, false);
@@ -126,7 +126,7 @@ internal static class ConfirmDialog
         return t;
     }
 
-    private static void MakeBtn(Transform parent, Vector2 pos, string label, Font font,
+    internal static Button MakeBtn(Transform parent, Vector2 pos, string label, Font font,
                                 Color color, UnityEngine.Events.UnityAction click)
     {
         var go = new GameObject("CLR_Btn");
@@ -140,5 +140,6 @@ internal static class ConfirmDialog
         btn.targetGraphic = img;
         btn.onClick.AddListener(click);
         MakeText(go.transform, Vector2.zero, new Vector2(120f, 40f), font, 18, TextAnchor.MiddleCenter).text = label;
+        return btn;
     }
 }

@@ -53,16 +53,16 @@ namespace Pelsavex.ChestLootRoll
         internal static void OnOpen(ZPackage pkg)
         {
             CurrentRollId = pkg.ReadString();
-            string itemName = pkg.ReadString();
+            string starterName = pkg.ReadString();
             long starterUid = pkg.ReadLong();
-            string chestName = pkg.ReadString();
+            string display = pkg.ReadString();
             float timeLeft = pkg.ReadSingle();
             var itemPkg = new ZPackage(pkg.ReadByteArray());
             ItemDrop.ItemData item = ItemCodec.ReadItem(itemPkg);
             Voted = false;
             // A starter uid of 0 never matches, so no one becomes the starter.
             IsStarter = starterUid != 0 && starterUid == ZNet.GetUID();
-            RollWindow.Show(CurrentRollId, itemName, chestName, item, timeLeft);
+            RollWindow.Show(CurrentRollId, starterName, display, item, timeLeft);
         }
 
         /// <summary>
