@@ -155,7 +155,8 @@ public static class Host
                 foreach (Text t in Object.FindObjectsOfType<Text>())
                 {
                     Button b = t.transform.parent?.gameObject.GetComponent<Button>();
-                    string colour = ColorUtility.ToHtmlStringRGBA(t.color) == "FFFFFFFF" ? "" : " (#" + ColorUtility.ToHtmlStringRGBA(t.color) + ")";
+                    string rgba = ColorUtility.ToHtmlStringRGBA(t.color);
+                    string colour = rgba == "FFFFFFFF" ? "" : " (#" + rgba + ")";
                     Say(b == null ? "window: " + t.text.Replace("\n", " / ") + colour : "window button: [" + t.text + "]" + (b.interactable ? "" : " (can't be pressed)"));
                 }
                 break;

@@ -67,11 +67,10 @@ namespace BepInEx.Bootstrap
             var manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
             foreach (Type type in s_plugins.SelectMany(a => a.GetTypes()).Where(t => t.IsDefined(typeof(BepInPlugin))))
-                PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID] = new PluginInfo
-                {
-                    Metadata = type.GetCustomAttribute<BepInPlugin>(),
-                    Instance = (BaseUnityPlugin)manager.AddComponent(type),
-                };
+            {
+                BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
+                PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Instance = (BaseUnityPlugin)manager.AddComponent(type) };
+            }
         }
     }
 }
