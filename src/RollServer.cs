@@ -87,6 +87,7 @@ namespace Pelsavex.ChestLootRoll
                 ItemPayload = payload,
                 Display = ItemCodec.DisplayName(live),
                 Eligible = eligible,
+                Deadline = Time.time + ModConfig.TimeoutSeconds.Value,
                 Open = false,
             };
 
@@ -190,8 +191,10 @@ namespace Pelsavex.ChestLootRoll
 
         internal static void Tick()
         {
-            if (_active == null || !_active.Open) return;
+            if (_active == null) return;
             if (Time.time < _active.Deadline) return;
+            // A starter who never confirmed the removal: release the slot as a failed removal does.
+            if (!_active.Open) { BroadcastLock(false); _active = null; return; }
             foreach (long uid in _active.Eligible)
                 if (!_active.Choice.ContainsKey(uid))
                 {

@@ -134,6 +134,13 @@ public class JobTests
         Assert.Contains("EVERYONE PASSED ON IRON SWORD.", log);
         Assert.Equal("Iron sword", Chest.GetItemAt(0, 0).m_shared.m_name);
         Assert.False(RollWindow.IsOpen);
+
+        // A starter who never confirms the removal holds the roll only until the timeout.
+        RequestAs("Bob");
+        Assert.Contains("A loot roll is already running.", Play("key R"));
+        Assert.Contains("-> Bob: CLR_Lock slot unlocked", Play("wait 31"));
+        Assert.Contains("Host started a roll for Iron sword.", Play("key R"));
+        Play("key Escape");
     }
 
     [Fact]
@@ -151,12 +158,7 @@ public class JobTests
             var p = new ZPackage((string)args[0]);
             if (rpc == "CLR_Give" && p.ReadInt() == 2) rollId = p.ReadString();
         };
-        var request = new ZPackage();
-        Net.WriteId(request, InventoryGui.instance.m_currentContainer.m_nview.GetZDO().m_uid);
-        request.Write(0);
-        request.Write(0);
-        ItemCodec.WriteItem(request, Chest.GetItemAt(0, 0));
-        ZRoutedRpc.instance.HandleRPC(Uid("Bob"), "CLR_Req", request.GetBase64());
+        RequestAs("Bob");
         var removed = new ZPackage();
         removed.Write(rollId);
         removed.Write(true);
@@ -294,6 +296,16 @@ public class JobTests
         ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab("Ruby").GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_customData["randyknapp.mods.epicloot#EpicLoot.MagicItemComponent"] = json;
         return item;
+    }
+
+    private static void RequestAs(string name)
+    {
+        var request = new ZPackage();
+        Net.WriteId(request, InventoryGui.instance.m_currentContainer.m_nview.GetZDO().m_uid);
+        request.Write(0);
+        request.Write(0);
+        ItemCodec.WriteItem(request, Chest.GetItemAt(0, 0));
+        ZRoutedRpc.instance.HandleRPC(Uid(name), "CLR_Req", request.GetBase64());
     }
 
     private static void Vote(string name, int choice)
