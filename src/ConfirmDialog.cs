@@ -127,7 +127,7 @@ internal static class ConfirmDialog
     }
 
     internal static Button MakeBtn(Transform parent, Vector2 pos, string label, Font font,
-                                Color color, UnityEngine.Events.UnityAction click)
+                                   Color color, UnityEngine.Events.UnityAction click)
     {
         var go = new GameObject("CLR_Btn");
         go.transform.SetParent(parent, false);
