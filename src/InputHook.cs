@@ -64,7 +64,7 @@ internal static class InputHook
         pkg.Write(item.m_gridPos.x);
         pkg.Write(item.m_gridPos.y);
         ItemCodec.WriteItem(pkg, item);
-        RollServer.ToServer("CLR_Req", pkg);
+        RollServer.ToServer(Net.Req, pkg);
     }
 
     private static void TryShare()
@@ -107,7 +107,7 @@ internal static class InputHook
         // Count first, then each stack as its own ToBytes array.
         pkg.Write(items.Count);
         foreach (ItemDrop.ItemData it in items) pkg.Write(ItemCodec.ToBytes(it));
-        RollServer.ToServer("CLR_Split", pkg);
+        RollServer.ToServer(Net.Split, pkg);
     }
 
     private static void TryVoteKey(KeyCode key, int choice)

@@ -100,7 +100,7 @@ namespace Pelsavex.ChestLootRoll
             wire.Write(x);
             wire.Write(y);
             wire.Write(payload);
-            PartyUtil.Send(sender, "CLR_Give", wire);
+            PartyUtil.Send(sender, Net.Give, wire);
         }
 
         // The initiator reported whether removing the item from the chest
@@ -130,7 +130,7 @@ namespace Pelsavex.ChestLootRoll
             open.Write(_active.Display);
             open.Write(ModConfig.TimeoutSeconds.Value);
             open.Write(_active.ItemPayload);
-            PartyUtil.SendToMany(_active.Eligible, "CLR_Open", open);
+            PartyUtil.SendToMany(_active.Eligible, Net.Open, open);
 
             SayAll(_active.Initiator, PartyUtil.GetName(_active.Initiator) + " started a roll for "
                 + _active.Display + ".");
@@ -177,13 +177,13 @@ namespace Pelsavex.ChestLootRoll
             wire.Write(1);
             Net.WriteId(wire, r.Chest);
             wire.Write(r.ItemPayload);
-            PartyUtil.Send(r.Initiator, "CLR_Give", wire);
+            PartyUtil.Send(r.Initiator, Net.Give, wire);
 
             ChatTo(r.Initiator, 2, PartyUtil.GetName(r.Initiator) + " cancelled the roll on "
                 + r.Display + ".", null);
             var close = new ZPackage();
             close.Write(r.Id);
-            PartyUtil.SendToMany(r.Eligible, "CLR_Close", close);
+            PartyUtil.SendToMany(r.Eligible, Net.Close, close);
             BroadcastLock(false, r);
         }
 
@@ -258,7 +258,7 @@ namespace Pelsavex.ChestLootRoll
                 var wire = new ZPackage();
                 wire.Write(0);
                 wire.Write(r.ItemPayload);
-                PartyUtil.Send(winner, "CLR_Give", wire);
+                PartyUtil.Send(winner, Net.Give, wire);
                 ChatTo(winner, 2, PartyUtil.GetName(winner) + " wins " + r.Display + "!", null);
             }
             else
@@ -267,13 +267,13 @@ namespace Pelsavex.ChestLootRoll
                 wire.Write(1);
                 Net.WriteId(wire, r.Chest);
                 wire.Write(r.ItemPayload);
-                PartyUtil.Send(r.Initiator, "CLR_Give", wire);
+                PartyUtil.Send(r.Initiator, Net.Give, wire);
                 ChatTo(r.Initiator, 2, "Everyone passed on " + r.Display + ".", null);
             }
 
             var closePkg = new ZPackage();
             closePkg.Write(r.Id);
-            PartyUtil.SendToMany(r.Eligible, "CLR_Close", closePkg);
+            PartyUtil.SendToMany(r.Eligible, Net.Close, closePkg);
             BroadcastLock(false, r);
         }
 
@@ -287,7 +287,7 @@ namespace Pelsavex.ChestLootRoll
             Net.WriteId(pkg, r.Chest);
             pkg.Write(r.X);
             pkg.Write(r.Y);
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "CLR_Lock", pkg.GetBase64());
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Net.Lock, pkg.GetBase64());
         }
 
         private static void SayAll(long asUid, string text)
@@ -302,9 +302,9 @@ namespace Pelsavex.ChestLootRoll
             pkg.Write(asUid != 0 ? PartyUtil.GetName(asUid) : "Loot");
             pkg.Write(text);
             if (to != null && to.Count > 0 && type == 1)
-                PartyUtil.SendToMany(to, "CLR_Chat", pkg);
+                PartyUtil.SendToMany(to, Net.Chat, pkg);
             else
-                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "CLR_Chat", pkg.GetBase64());
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Net.Chat, pkg.GetBase64());
         }
 
         internal static void Tell(long uid, string text)
@@ -313,7 +313,7 @@ namespace Pelsavex.ChestLootRoll
             pkg.Write(1);
             pkg.Write("Loot");
             pkg.Write(text);
-            PartyUtil.Send(uid, "CLR_Chat", pkg);
+            PartyUtil.Send(uid, Net.Chat, pkg);
         }
 
         private static string ChoiceName(int choice)
