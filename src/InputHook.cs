@@ -20,10 +20,9 @@ internal static class InputHook
         if (RollWindow.IsOpen)
         {
             if (Input.GetKeyDown(KeyCode.Escape)) RollClient.Escape();
-            // Vote codes sent to RollClient: need 3, greed 2, pass 1.
-            TryVoteKey(ModConfig.NeedKey.Value, 3);
-            TryVoteKey(ModConfig.GreedKey.Value, 2);
-            TryVoteKey(ModConfig.PassKey.Value, 1);
+            TryVoteKey(ModConfig.NeedKey.Value, RollServer.Need);
+            TryVoteKey(ModConfig.GreedKey.Value, RollServer.Greed);
+            TryVoteKey(ModConfig.PassKey.Value, RollServer.Pass);
             return;
         }
 

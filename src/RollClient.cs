@@ -227,8 +227,7 @@ namespace Pelsavex.ChestLootRoll
         }
 
         /// <summary>
-        /// The starter cancels the whole roll. Anyone else casts vote choice 1 instead of
-        /// cancelling.
+        /// The starter cancels the whole roll. Anyone else votes Pass instead of cancelling.
         /// </summary>
         internal static void Escape()
         {
@@ -238,7 +237,7 @@ namespace Pelsavex.ChestLootRoll
                 var p = new ZPackage(); p.Write(CurrentRollId);
                 RollServer.ToServer(Net.Cancel, p);
             }
-            else Vote(1);
+            else Vote(RollServer.Pass);
         }
     }
 }

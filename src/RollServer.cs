@@ -7,7 +7,7 @@ namespace Pelsavex.ChestLootRoll
     // Server arbitration: tie-break rolling, pass timeout, award + chat mirror.
     internal static class RollServer
     {
-        private const int Pass = 1, Greed = 2, Need = 3;
+        internal const int Pass = 1, Greed = 2, Need = 3;
         private class Roll
         {
             public string Id;

@@ -81,12 +81,11 @@ internal static class RollWindow
         _timer = ConfirmDialog.MakeText(p, new Vector2(0f, -95f), new Vector2(400f, 22f), font, 16, TextAnchor.MiddleCenter);
         _status = ConfirmDialog.MakeText(p, new Vector2(0f, -118f), new Vector2(400f, 22f), font, 14, TextAnchor.MiddleCenter);
 
-        // Vote codes as InputHook sends them: need 3, greed 2, pass 1.
         _buttons = new[]
         {
-            ConfirmDialog.MakeBtn(p, new Vector2(-135f, -152f), "Need", font, new Color(0.22f, 0.45f, 0.22f, 1f), () => RollClient.Vote(3)),
-            ConfirmDialog.MakeBtn(p, new Vector2(0f, -152f), "Greed", font, new Color(0.45f, 0.38f, 0.15f, 1f), () => RollClient.Vote(2)),
-            ConfirmDialog.MakeBtn(p, new Vector2(135f, -152f), "Pass", font, new Color(0.40f, 0.22f, 0.22f, 1f), () => RollClient.Vote(1)),
+            ConfirmDialog.MakeBtn(p, new Vector2(-135f, -152f), "Need", font, new Color(0.22f, 0.45f, 0.22f, 1f), () => RollClient.Vote(RollServer.Need)),
+            ConfirmDialog.MakeBtn(p, new Vector2(0f, -152f), "Greed", font, new Color(0.45f, 0.38f, 0.15f, 1f), () => RollClient.Vote(RollServer.Greed)),
+            ConfirmDialog.MakeBtn(p, new Vector2(135f, -152f), "Pass", font, new Color(0.40f, 0.22f, 0.22f, 1f), () => RollClient.Vote(RollServer.Pass)),
         };
 
         _root = canvasGo;
