@@ -36,7 +36,7 @@ internal static class InputHook
             return;
         }
 
-        if (ModConfig.Hotkey.Value != KeyCode.None && Input.GetKeyDown(ModConfig.Hotkey.Value))
+        if (ModConfig.StartRollKey.Value != KeyCode.None && Input.GetKeyDown(ModConfig.StartRollKey.Value))
             TryStart();
     }
 

@@ -13,7 +13,7 @@ namespace Pelsavex.ChestLootRoll
     /// </summary>
     internal static class ModConfig
     {
-        internal static BepInEx.Configuration.ConfigEntry<KeyCode> Hotkey, ShareKey, NeedKey, GreedKey, PassKey;
+        internal static BepInEx.Configuration.ConfigEntry<KeyCode> StartRollKey, ShareKey, NeedKey, GreedKey, PassKey;
         internal static BepInEx.Configuration.ConfigEntry<float> Range, TimeoutSeconds;
         internal static BepInEx.Configuration.ConfigEntry<bool> RequireParty, RequireRange, AllowPlayerChests, MagicItemsOnly, OnlyPartyLeaderCanRoll, OnlyPartyLeaderOpensBossChests;
         internal static BepInEx.Configuration.ConfigEntry<int> MinPlayers;
@@ -24,7 +24,7 @@ namespace Pelsavex.ChestLootRoll
         {
             Enabled = config.Bind("General", "Enabled", true, "Turn chest loot rolls on or off.");
             SoloTestMode = config.Bind("General", "SoloTestMode", false, "DEV ONLY: skip SocialSystem party checks when you are the only player on the server. Turn off before publishing or playing for real.");
-            Hotkey = config.Bind("Keys", "StartRoll", KeyCode.R, "Default R. While a chest is open, hover an item and press this to start a party Need/Greed/Pass roll.");
+            StartRollKey = config.Bind("Keys", "StartRoll", KeyCode.R, "Default R. While a chest is open, hover an item and press this to start a party Need/Greed/Pass roll.");
             ShareKey = config.Bind("Keys", "ShareRest", KeyCode.T, "Default T. While a chest is open, divide stackable items as evenly as possible among the party, then round-robin leftover singles to the next player in line. Overflow that will not fit in a bag spawns a chest at that player's feet.");
             NeedKey = config.Bind("Keys", "Need", KeyCode.None, "Hotkey for Need while the roll window is open. Default None (click the button). Suggestions: F6, Alpha1.");
             GreedKey = config.Bind("Keys", "Greed", KeyCode.None, "Hotkey for Greed while the roll window is open. Default None (click the button). Suggestions: F7, Alpha2.");
