@@ -263,14 +263,14 @@ namespace Pelsavex.ChestLootRoll
                     }
                 }
 
-                Type type = Type.GetType("SocialSystem.Client.SocialClient, SocialSystem");
-                if (type == null) return false;
-                object client = type.GetField("Instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public)?.GetValue(null);
+                Type clientType = Type.GetType("SocialSystem.Client.SocialClient, SocialSystem");
+                if (clientType == null) return false;
+                object client = clientType.GetField("Instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public)?.GetValue(null);
                 if (client == null) return false;
-                object party2 = type.GetProperty("Party")?.GetValue(client);
-                if (party2 == null) return false;
-                var isLeader2 = party2.GetType().GetMethod("IsLeader", new[] { typeof(long) });
-                return isLeader2 != null && (bool)isLeader2.Invoke(party2, new object[] { pid });
+                object clientParty = clientType.GetProperty("Party")?.GetValue(client);
+                if (clientParty == null) return false;
+                var clientIsLeader = clientParty.GetType().GetMethod("IsLeader", new[] { typeof(long) });
+                return clientIsLeader != null && (bool)clientIsLeader.Invoke(clientParty, new object[] { pid });
             }
             catch { }
             return false;
