@@ -65,17 +65,17 @@ internal static class EpicLootInfo
 
             string color = null;
             string name = null;
-            Type ench = Type.GetType("EpicLoot.EpicLoot, EpicLoot");
-            if (ench != null && rarityObj != null)
+            Type epicLoot = Type.GetType("EpicLoot.EpicLoot, EpicLoot");
+            if (epicLoot != null && rarityObj != null)
             {
-                // Looked up by the rarity's runtime type, so a changed signature leaves gc or dn
-                // null instead of throwing.
-                MethodInfo gc = ench.GetMethod("GetRarityColor", BindingFlags.Public | BindingFlags.Static, null,
+                // Looked up by the rarity's runtime type, so a changed signature leaves getColor or
+                // getDisplayName null instead of throwing.
+                MethodInfo getColor = epicLoot.GetMethod("GetRarityColor", BindingFlags.Public | BindingFlags.Static, null,
                     new[] { rarityObj.GetType() }, null);
-                MethodInfo dn = ench.GetMethod("GetRarityDisplayName", BindingFlags.Public | BindingFlags.Static, null,
+                MethodInfo getDisplayName = epicLoot.GetMethod("GetRarityDisplayName", BindingFlags.Public | BindingFlags.Static, null,
                     new[] { rarityObj.GetType() }, null);
-                if (gc != null) color = gc.Invoke(null, new[] { rarityObj }) as string;
-                if (dn != null) name = dn.Invoke(null, new[] { rarityObj }) as string;
+                if (getColor != null) color = getColor.Invoke(null, new[] { rarityObj }) as string;
+                if (getDisplayName != null) name = getDisplayName.Invoke(null, new[] { rarityObj }) as string;
             }
 
             // Any non-null magic object counts as magic, even when no name or colour could be
