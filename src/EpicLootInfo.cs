@@ -229,10 +229,9 @@ internal static class EpicLootInfo
         int v = colon + 1;
         while (v < json.Length && char.IsWhiteSpace(json[v])) v++;
         if (v >= json.Length || json[v] != '"') return null;   // null or non-string value
-        int q1 = v;
-        int q2 = json.IndexOf('"', q1 + 1);
-        if (q2 < 0) return null;
-        string val = json.Substring(q1 + 1, q2 - q1 - 1);
+        int end = json.IndexOf('"', v + 1);
+        if (end < 0) return null;
+        string val = json.Substring(v + 1, end - v - 1);
         // An empty string value is returned as null, the same as a missing field.
         return string.IsNullOrEmpty(val) ? null : val;
     }
