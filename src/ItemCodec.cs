@@ -67,9 +67,9 @@ internal static class ItemCodec
 
         // The whole record is read before any early return, so the package position stays right
         // for whatever follows.
-        int magicCount = pkg.ReadInt();
+        int customCount = pkg.ReadInt();
         Dictionary<string, string> custom = new Dictionary<string, string>();
-        for (int i = 0; i < magicCount; i++)
+        for (int i = 0; i < customCount; i++)
         {
             string key = pkg.ReadString();
             string val = pkg.ReadString();
