@@ -57,8 +57,7 @@ namespace Pelsavex.ChestLootRoll
             long starterUid = pkg.ReadLong();
             string display = pkg.ReadString();
             float timeLeft = pkg.ReadSingle();
-            var itemPkg = new ZPackage(pkg.ReadByteArray());
-            ItemDrop.ItemData item = ItemCodec.ReadItem(itemPkg);
+            ItemDrop.ItemData item = ItemCodec.ReadItem(new ZPackage(pkg.ReadByteArray()));
             Voted = false;
             // A starter uid of 0 never matches, so no one becomes the starter.
             IsStarter = starterUid != 0 && starterUid == ZNet.GetUID();
