@@ -9,13 +9,13 @@ using Xunit;
 
 // The plugin is loaded and patched once, by the stand-in mod loader, into the example host's world; each test then
 // plays a new world through the host's commands.
-public class JobTests
+public class PluginTests
 {
     private static readonly string Dir = Path.Combine(Path.GetTempPath(), "chestlootroll-tests-" + Environment.ProcessId);
     private static readonly string LoadLog;
     private static readonly string[] StartRoll = { "join Bob", "party Host Bob", "chest", "put SwordIron", "hover 0 0", "key R" };
 
-    static JobTests()
+    static PluginTests()
     {
         string plugins = Path.Combine(Dir, "plugins");
         Directory.CreateDirectory(plugins);
@@ -25,7 +25,7 @@ public class JobTests
         LoadLog = Capture(() => Host.Start(plugins));
     }
 
-    public JobTests()
+    public PluginTests()
     {
         Capture(() => Host.Start(null));
         UnityEngine.Random.s_source = new System.Random();
